@@ -1,0 +1,606 @@
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using Microsoft.Win32;
+using SidebarExplorer.App.Models;
+using SidebarExplorer.App.Native;
+using SidebarExplorer.App.Services;
+using WinForms = System.Windows.Forms;
+using FileDropClipboard = System.Windows.Clipboard;
+
+namespace SidebarExplorer.App;
+
+public partial class MainWindow : Window
+{
+    private void SelectRange(FileSystemItem anchor, FileSystemItem target)
+    {
+        var orderedVisible = BuildVisibleItemsInDisplayOrder();
+        var targetIndex = orderedVisible.IndexOf(target);
+        if (targetIndex < 0)
+        {
+            return;
+        }
+
+        var anchorIndex = orderedVisible.IndexOf(anchor);
+        if (anchorIndex < 0)
+        {
+            var sel = ExplorerTree.SelectedItem as FileSystemItem;
+            if (sel != null)
+            {
+                anchorIndex = orderedVisible.IndexOf(sel);
+            }
+        }
+
+        if (anchorIndex < 0)
+        {
+            anchorIndex = targetIndex;
+        }
+
+        ClearMultiSelection();
+        var lo = Math.Min(anchorIndex, targetIndex);
+        var hi = Math.Max(anchorIndex, targetIndex);
+        for (var i = lo; i <= hi; i++)
+        {
+            AddToMultiSelection(orderedVisible[i]);
+        }
+    }
+
+    /// <summary>Items the next action should use: the multi-selection entries that still exist on disk,
+    /// otherwise the single tree selection.</summary>
+    private List<FileSystemItem> GetEffectiveSelection()
+    {
+        if (_multiSelection.Count > 0)
+        {
+            return _multiSelection.Where(i => File.Exists(i.FullPath) || Directory.Exists(i.FullPath)).ToList();
+        }
+        if (ExplorerTree.SelectedItem is not FileSystemItem single || single.IsPlaceholder || single.IsShowMore)
+        {
+            return [];
+        }
+        return [single];
+    }
+
+    private void TreeViewItem_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        _itemDragStart = null;
+        _itemDragCandidate = null;
+        if (sender is not TreeViewItem treeViewItem
+            || e.OriginalSource is not DependencyObject source
+            || source.FindAncestor<TreeViewItem>() != treeViewItem)
+        {
+            return;
+        }
+
+        var clearedItem = _deferredMultiClearItem;
+        if (clearedItem == null)
+        {
+            return;
+        }
+
+        _deferredMultiClearItem = null;
+        if (treeViewItem.DataContext != clearedItem)
+        {
+            return;
+        }
+
+        ClearMultiSelection();
+        _multiSelectAnchor = clearedItem;
+        treeViewItem.IsSelected = true;
+        treeViewItem.Focus();
+    }
+
+    /// <summary>Horizontal offset of the row's icon (or its name text when no icon is shown) within the row.</summary>
+    private static double? RowContentLeftEdge(TreeViewItem row)
+    {
+        var icon = FindRowPart(row, "RowIcon");
+        var content = icon != null && icon.IsVisible && icon.ActualWidth > 0 ? icon : FindRowPart(row, "NameText");
+        if (content == null || !content.IsVisible)
+        {
+            return null;
+        }
+
+        try
+        {
+            return content.TransformToAncestor(row).Transform(new System.Windows.Point(0, 0)).X;
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Finds a named element in the row's own visual tree, without descending into child rows.</summary>
+    private static FrameworkElement? FindRowPart(DependencyObject root, string name)
+    {
+        var count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
+        for (var i = 0; i < count; i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
+            if (child is TreeViewItem)
+            {
+                continue;
+            }
+
+            if (child is FrameworkElement element && element.Name == name)
+            {
+                return element;
+            }
+
+            var found = FindRowPart(child, name);
+            if (found != null)
+            {
+                return found;
+            }
+        }
+
+        return null;
+    }
+
+    private void TreeViewItem_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is not TreeViewItem treeViewItem)
+        {
+            return;
+        }
+
+        _lastTreeUserInputTicks = Environment.TickCount64;
+
+        if (e.OriginalSource is not DependencyObject source
+            || source.FindAncestor<TreeViewItem>() != treeViewItem)
+        {
+            return;
+        }
+
+        CancelPendingRename();
+
+        if (treeViewItem.DataContext is FileSystemItem { IsShowMore: true } showMore)
+        {
+            showMore.Parent?.ShowAllChildren();
+            e.Handled = true;
+            return;
+        }
+
+        // Click on the bookmark marker icon toggles bookmark membership in place.
+        if (e.OriginalSource is DependencyObject bookmarkSource
+            && bookmarkSource.FindAncestor<Border>() is { Name: "BookmarkMarkerBorder" }
+            && treeViewItem.DataContext is FileSystemItem bookmarkTarget
+            && !bookmarkTarget.IsPlaceholder
+            && !bookmarkTarget.IsShowMore)
+        {
+            ToggleBookmark(bookmarkTarget);
+            _itemDragStart = null;
+            _itemDragCandidate = null;
+            e.Handled = true;
+            return;
+        }
+
+        if (e.OriginalSource is DependencyObject sortIconSource
+            && sortIconSource.FindAncestor<Border>() is { Name: "SortOverrideIconBorder" } sortBorder
+            && treeViewItem.DataContext is FileSystemItem folder
+            && !folder.IsPlaceholder
+            && folder.IsDirectory)
+        {
+            OpenFolderSortMenu(folder, sortBorder);
+
+            _itemDragStart = null;
+            _itemDragCandidate = null;
+            e.Handled = true;
+            return;
+        }
+
+        // A click on this row's own expander toggle keeps its stock behavior: no multi-select,
+        // no expand-on-click and no rename.
+        var isExpanderClick = e.OriginalSource is DependencyObject expanderSource
+            && expanderSource.FindAncestor<ToggleButton>() is { } toggleButton
+            && toggleButton.FindAncestor<TreeViewItem>() == treeViewItem;
+
+        var clickedItem = treeViewItem.DataContext as FileSystemItem;
+        if (!isExpanderClick && clickedItem != null && !clickedItem.IsPlaceholder && !clickedItem.IsShowMore && !clickedItem.IsEditing)
+        {
+            var mods = Keyboard.Modifiers;
+            if (mods.HasFlag(ModifierKeys.Control) && !mods.HasFlag(ModifierKeys.Shift))
+            {
+                if (_multiSelection.Count == 0
+                    && ExplorerTree.SelectedItem is FileSystemItem currentSelection
+                    && !currentSelection.IsPlaceholder
+                    && !currentSelection.IsShowMore
+                    && !ReferenceEquals(currentSelection, clickedItem))
+                {
+                    AddToMultiSelection(currentSelection);
+                }
+
+                if (clickedItem.IsMultiSelected)
+                {
+                    RemoveFromMultiSelection(clickedItem);
+                    if (treeViewItem.IsSelected)
+                    {
+                        treeViewItem.IsSelected = false;
+                    }
+                }
+                else
+                {
+                    AddToMultiSelection(clickedItem);
+                    treeViewItem.Focus();
+                }
+                _multiSelectAnchor = clickedItem;
+
+                _itemDragStart = null;
+                _itemDragCandidate = null;
+                e.Handled = true;
+                return;
+            }
+
+            if (mods.HasFlag(ModifierKeys.Shift))
+            {
+                var anchor = _multiSelectAnchor ?? ExplorerTree.SelectedItem as FileSystemItem ?? clickedItem;
+                SelectRange(anchor, clickedItem);
+                treeViewItem.Focus();
+                _itemDragStart = null;
+                _itemDragCandidate = null;
+                e.Handled = true;
+                return;
+            }
+
+            if (clickedItem.IsMultiSelected && _multiSelection.Count > 1)
+            {
+                // Bare click on an already-multi-selected row: keep the selection so the user can
+                // drag the whole set, but defer the collapse until either release (plain click) or
+                // drag start. Stash the item so both paths know what was the original intent.
+                _deferredMultiClearItem = clickedItem;
+                _itemDragStart = e.GetPosition(ExplorerTree);
+                _itemDragCandidate = clickedItem;
+                e.Handled = true;
+                return;
+            }
+
+            ClearMultiSelection();
+            _multiSelectAnchor = clickedItem;
+        }
+
+        // A single click on a folder row's content (icon or name, not the area left of it)
+        // selects the folder and toggles its expansion.
+        var row = RowContentLeftEdge(treeViewItem);
+        var clickedOnExpander = row is { } contentLeft && e.GetPosition(treeViewItem).X < contentLeft;
+        if (!isExpanderClick
+            && !clickedOnExpander
+            && e.ClickCount == 1
+            && clickedItem != null
+            && !clickedItem.IsPlaceholder
+            && clickedItem.IsDirectory
+            && !clickedItem.IsEditing)
+        {
+            treeViewItem.IsSelected = true;
+            clickedItem.IsExpanded = !clickedItem.IsExpanded;
+        }
+
+        // Click on an already-selected file schedules an inline rename after a short delay.
+        // Clicks right after the window was activated skip this step.
+        if (!isExpanderClick
+            && e.ClickCount == 1
+            && treeViewItem.IsSelected
+            && Environment.TickCount64 - _lastActivatedTicks > ActivationClickGraceMs
+            && clickedItem != null
+            && !clickedItem.IsPlaceholder
+            && !clickedItem.IsShowMore
+            && !clickedItem.IsDirectory
+            && !clickedItem.IsEditing)
+        {
+            SchedulePendingRename(clickedItem);
+        }
+
+        _itemDragStart = clickedItem is { IsPlaceholder: false, IsDirectory: false, IsEditing: false }
+            ? e.GetPosition(ExplorerTree)
+            : null;
+        _itemDragCandidate = _itemDragStart != null ? treeViewItem.DataContext as FileSystemItem : null;
+    }
+
+    /// <summary>Starts a file drag once the pointer has moved past the system drag threshold with the
+    /// left button held; a multi-selected row drags the whole selection.</summary>
+    private void TreeViewItem_PreviewMouseMove(object sender, MouseEventArgs e)
+    {
+        if (_itemDragCandidate is not { } item
+            || _itemDragStart is not { } start)
+        {
+            return;
+        }
+
+        if (e.LeftButton != MouseButtonState.Pressed)
+        {
+            _itemDragStart = null;
+            _itemDragCandidate = null;
+            return;
+        }
+
+        var position = e.GetPosition(ExplorerTree);
+        if (Math.Abs(position.X - start.X) < SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(position.Y - start.Y) < SystemParameters.MinimumVerticalDragDistance)
+        {
+            return;
+        }
+
+        _itemDragStart = null;
+        _itemDragCandidate = null;
+        _deferredMultiClearItem = null;
+        CancelPendingRename();
+
+        var paths = item.IsMultiSelected && _multiSelection.Count > 1
+            ? _multiSelection
+                .Where(i => File.Exists(i.FullPath) || Directory.Exists(i.FullPath))
+                .Select(i => i.FullPath)
+                .ToArray()
+            : [item.FullPath];
+        if (paths.Length == 0)
+        {
+            return;
+        }
+
+        var data = new DataObject(DataFormats.FileDrop, paths);
+        try
+        {
+            System.Windows.DragDrop.DoDragDrop(ExplorerTree, data, DragDropEffects.Copy);
+        }
+        finally
+        {
+            if (Mouse.Captured != null)
+            {
+                Mouse.Capture(null);
+            }
+        }
+    }
+
+    /// <summary>Folder row the drop would land in: the row itself, or its parent folder for a file row.</summary>
+    private static FileSystemItem? ResolveDropTargetFolder(FileSystemItem row) =>
+        (row.IsPlaceholder || row.IsShowMore) ? null : row.IsDirectory ? row : row.Parent;
+
+    private void TreeViewItem_DragOver(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+        if (sender is not TreeViewItem treeViewItem
+            || treeViewItem.DataContext is not FileSystemItem item
+            || !e.Data.GetDataPresent(DataFormats.FileDrop)
+            || ResolveDropTargetFolder(item) is null)
+        {
+            e.Effects = DragDropEffects.None;
+            return;
+        }
+
+        e.Effects = DragDropEffects.Copy;
+        // The target is the folder row itself, or the parent folder when dropping on a file row.
+        var target = item.IsDirectory ? treeViewItem : ItemsControl.ItemsControlFromItemContainer(treeViewItem) as TreeViewItem;
+        if (target != null)
+        {
+            target.IsSelected = true;
+        }
+    }
+
+    private void TreeViewItem_Drop(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+        if (sender is not TreeViewItem treeViewItem
+            || treeViewItem.DataContext is not FileSystemItem item
+            || e.Data.GetData(DataFormats.FileDrop) is not string[] paths
+            || ResolveDropTargetFolder(item) is not { } destinationFolder)
+        {
+            return;
+        }
+
+        // Re-dropping something already inside this folder is a no-op, not a chain of "copy (n)" stubs.
+        var importPaths = paths.Where(p => !IsDropIntoOwnPlace(p, destinationFolder.FullPath)).ToArray();
+        if (importPaths.Length == 0)
+        {
+            LogSelfDropSkipped(paths.Length, destinationFolder.FullPath);
+            return;
+        }
+        if (!FileOperationService.TryImportDroppedPaths(importPaths, destinationFolder.FullPath, ConfirmOverwrite, out var error))
+        {
+            return;
+        }
+
+        if (error is not null)
+        {
+            System.Windows.MessageBox.Show(this, error, Strings.ImportFailedTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        RefreshFolderPreservingState(destinationFolder);
+    }
+
+    private static bool IsDropIntoOwnPlace(string sourcePath, string destinationFolder)
+    {
+        var source = sourcePath.TrimEnd('\\');
+        var destination = destinationFolder.TrimEnd('\\');
+        return string.Equals(Path.GetDirectoryName(source), destination, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(source, destination, StringComparison.OrdinalIgnoreCase)
+            || destination.StartsWith(source + "\\", StringComparison.OrdinalIgnoreCase);
+    }
+
+    [System.Diagnostics.Conditional("DEBUG")]
+    private static void LogSelfDropSkipped(int itemCount, string destinationFolder)
+    {
+        try
+        {
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), RunValueName);
+            Directory.CreateDirectory(dir);
+            File.AppendAllText(
+                Path.Combine(dir, "selfdrop.log"),
+                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  skipped self-drop of {itemCount} item(s) into {destinationFolder}{Environment.NewLine}");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // logging is diagnostic only
+        }
+    }
+
+    private bool ConfirmOverwrite(string name) =>
+        System.Windows.MessageBox.Show(
+            this,
+            string.Format(Strings.OverwriteConfirmBody, name),
+            Strings.OverwriteConfirmTitle,
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Question) == MessageBoxResult.Yes;
+
+    private void TreeViewItem_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is TreeViewItem treeViewItem && treeViewItem.DataContext is FileSystemItem { IsPlaceholder: false, IsShowMore: false }
+            && e.OriginalSource is DependencyObject source
+            && source.FindAncestor<TreeViewItem>() == treeViewItem)
+        {
+            PrepareTreeRowContextMenu(treeViewItem);
+        }
+    }
+
+    private void PrepareTreeRowContextMenu(TreeViewItem treeViewItem)
+    {
+        treeViewItem.IsSelected = true;
+        treeViewItem.Focus();
+        _multiSelectAnchor = (FileSystemItem)treeViewItem.DataContext;
+
+        if (treeViewItem.ContextMenu is { } contextMenu)
+        {
+            treeViewItem.ApplyTemplate();
+            contextMenu.PlacementTarget = treeViewItem.Template.FindName("RowBorder", treeViewItem) as UIElement ?? treeViewItem;
+            contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
+
+            if (contextMenu.Items is { Count: >= 2 }
+                && contextMenu.Items[0] is MenuItem thumbnailRow
+                && contextMenu.Items[1] is Separator noImageSeparator)
+            {
+                var washItem = _multiSelection.Count <= 1
+                    ? treeViewItem.DataContext as FileSystemItem is { IsPlaceholder: false, IsShowMore: false, IsDirectory: false } f
+                        ? f.FullPath
+                        : null
+                    : null;
+                UpdateThumbnailRow(thumbnailRow, noImageSeparator, washItem);
+            }
+        }
+    }
+
+    // Marks the right-button release as handled so it does not reach the tree.
+    private void ContextMenu_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+    }
+
+    // Closes the placeholder menu and opens the row menu of the tree item under the pointer, if any.
+    private void ExplorerItemContextMenu_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        if (sender is not ContextMenu placeholderMenu)
+        {
+            return;
+        }
+
+        placeholderMenu.IsOpen = false;
+
+        var position = Mouse.GetPosition(ExplorerTree);
+        if (position.X < 0 || position.Y < 0 || position.X >= ExplorerTree.ActualWidth || position.Y >= ExplorerTree.ActualHeight)
+        {
+            return;
+        }
+
+        if (ExplorerTree.InputHitTest(position) is not DependencyObject hit)
+        {
+            return;
+        }
+
+        var row = hit.FindAncestor<TreeViewItem>();
+        if (row == null || row.DataContext is not FileSystemItem { IsPlaceholder: false, IsShowMore: false })
+        {
+            return;
+        }
+
+        // Open the row menu once the current input has been processed.
+        Dispatcher.BeginInvoke((Action)(() =>
+        {
+            PrepareTreeRowContextMenu(row);
+            if (row.ContextMenu is { } rowMenu)
+            {
+                rowMenu.IsOpen = true;
+            }
+        }));
+    }
+
+    // Same as above for the search results list: closes the placeholder menu and opens the
+    // menu of the result row under the pointer.
+    private void SearchResultContextMenu_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        if (sender is not ContextMenu placeholderMenu)
+        {
+            return;
+        }
+
+        placeholderMenu.IsOpen = false;
+
+        var position = Mouse.GetPosition(SearchResultsList);
+        if (position.X < 0 || position.Y < 0 || position.X >= SearchResultsList.ActualWidth || position.Y >= SearchResultsList.ActualHeight)
+        {
+            return;
+        }
+
+        if (SearchResultsList.InputHitTest(position) is not DependencyObject hit)
+        {
+            return;
+        }
+
+        if (ItemsControl.ContainerFromElement(SearchResultsList, hit) is not ListBoxItem row)
+        {
+            return;
+        }
+
+        Dispatcher.BeginInvoke((Action)(() =>
+        {
+            PrepareSearchRowContextMenu(row);
+            if (row.ContextMenu is { } rowMenu)
+            {
+                rowMenu.PlacementTarget = row;
+                rowMenu.IsOpen = true;
+            }
+        }));
+    }
+
+    private void ExplorerTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+    {
+        if (_multiSelection.Count > 0
+            && e.NewValue is FileSystemItem explicitlySelected
+            && !explicitlySelected.IsMultiSelected)
+        {
+            ClearMultiSelection();
+        }
+
+        ReHideFoldersLeftBehind(e.NewValue as FileSystemItem);
+
+        var previousFolder = _selectedItem?.IsDirectory == true ? _selectedItem : _selectedItem?.Parent;
+        if (previousFolder != null)
+        {
+            previousFolder.IsAncestorOfSelection = false;
+        }
+        _selectedItem = e.NewValue as FileSystemItem;
+        var currentFolder = _selectedItem?.IsDirectory == true ? _selectedItem : _selectedItem?.Parent;
+        if (currentFolder != null)
+        {
+            currentFolder.IsAncestorOfSelection = true;
+        }
+
+        if (!_isNavigatingFromFavorite)
+        {
+            FavoritesList.SelectedItem = _selectedItem == null
+                ? null
+                : _settings.Favorites.FirstOrDefault(f =>
+                    string.Equals(f.Path.TrimEnd('\\'), _selectedItem.FullPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
+        }
+
+        SyncBookmarkPanelToSelection();
+    }
+
+    private void RevealInExplorer_Click(object sender, RoutedEventArgs e)
+    {
+        if (ExplorerTree.SelectedItem is FileSystemItem item && !item.IsPlaceholder)
+        {
+            ShellFileService.RevealInExplorer(item.FullPath);
+        }
+    }
+}
