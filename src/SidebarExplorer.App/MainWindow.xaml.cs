@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using SidebarExplorer.App.Models;
 using SidebarExplorer.App.Native;
@@ -16,6 +17,40 @@ namespace SidebarExplorer.App;
 
 public partial class MainWindow : Window
 {
+    private const string RunValueName = "SidebarExplorer";
+    private const long ActivationClickGraceMs = 500;
+    private const int SearchResultLimit = 200;
+    private const int ThumbnailWidth = 160;
+
+    private static readonly string SettingsPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), RunValueName, "settings.json");
+
+    private readonly AppSettings _settings = LoadSettings();
+    private readonly List<FileSystemItem> _roots;
+    private readonly List<FileSystemItem> _multiSelection = [];
+    private readonly List<FileSystemItem> _foldersExpandedByNavigation = [];
+    private FileSystemItem? _multiSelectAnchor;
+    private FileSystemItem? _deferredMultiClearItem;
+    private System.Windows.Point? _itemDragStart;
+    private FileSystemItem? _itemDragCandidate;
+    private FileSystemItem? _selectedItem;
+    private long _lastTreeUserInputTicks;
+    private long _lastActivatedTicks;
+    private bool _isNavigatingFromFavorite;
+    private System.Windows.Threading.DispatcherTimer? _pendingRenameTimer;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _roots = DriveInfo.GetDrives()
+            .Where(d => d.IsReady)
+            .Select(d => new FileSystemItem(d.RootDirectory.FullName, true, _settings))
+            .ToList();
+        ExplorerTree.ItemsSource = _roots;
+        FavoritesList.ItemsSource = _settings.Favorites;
+        BookmarksList.ItemsSource = _settings.Bookmarks;
+    }
+
     private void SelectRange(FileSystemItem anchor, FileSystemItem target)
     {
         var orderedVisible = BuildVisibleItemsInDisplayOrder();
@@ -601,6 +636,338 @@ public partial class MainWindow : Window
         if (ExplorerTree.SelectedItem is FileSystemItem item && !item.IsPlaceholder)
         {
             ShellFileService.RevealInExplorer(item.FullPath);
+        }
+    }
+
+    protected override void OnActivated(EventArgs e)
+    {
+        base.OnActivated(e);
+        _lastActivatedTicks = Environment.TickCount64;
+    }
+
+    private static AppSettings LoadSettings()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new AppSettings();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return new AppSettings();
+        }
+    }
+
+    private void SaveSettings()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(_settings));
+    }
+
+    private void AddToMultiSelection(FileSystemItem item)
+    {
+        if (item.IsMultiSelected)
+        {
+            return;
+        }
+        item.IsMultiSelected = true;
+        _multiSelection.Add(item);
+    }
+
+    private void RemoveFromMultiSelection(FileSystemItem item)
+    {
+        item.IsMultiSelected = false;
+        _multiSelection.Remove(item);
+    }
+
+    private void ClearMultiSelection()
+    {
+        foreach (var item in _multiSelection)
+        {
+            item.IsMultiSelected = false;
+        }
+        _multiSelection.Clear();
+    }
+
+    /// <summary>The rows as shown, depth-first through expanded folders, without placeholder and show-more rows.</summary>
+    private List<FileSystemItem> BuildVisibleItemsInDisplayOrder()
+    {
+        var visible = new List<FileSystemItem>();
+        void Visit(IEnumerable<FileSystemItem> items)
+        {
+            foreach (var item in items.Where(i => !i.IsPlaceholder && !i.IsShowMore))
+            {
+                visible.Add(item);
+                if (item.IsExpanded)
+                {
+                    Visit(item.Children);
+                }
+            }
+        }
+
+        Visit(_roots);
+        return visible;
+    }
+
+    /// <summary>Lists the folder again from disk, keeping its expanded subfolders and the selected row
+    /// (or selecting the row at selectPath).</summary>
+    private void RefreshFolderPreservingState(FileSystemItem folder, string? selectPath = null)
+    {
+        var selectedPath = selectPath ?? _selectedItem?.FullPath;
+        folder.Reload();
+        if (selectedPath != null && folder.ExpandTo(selectedPath, []) is { } selected)
+        {
+            selected.IsSelected = true;
+        }
+    }
+
+    /// <summary>Shows the image at filePath, scaled down, in the menu's first row; hides that row and its
+    /// separator when there is no image to show.</summary>
+    private static void UpdateThumbnailRow(MenuItem row, Separator separator, string? filePath)
+    {
+        BitmapImage? thumbnail = null;
+        if (filePath != null)
+        {
+            try
+            {
+                using var stream = File.OpenRead(filePath);
+                thumbnail = new BitmapImage();
+                thumbnail.BeginInit();
+                thumbnail.CacheOption = BitmapCacheOption.OnLoad;
+                thumbnail.DecodePixelWidth = ThumbnailWidth;
+                thumbnail.StreamSource = stream;
+                thumbnail.EndInit();
+            }
+            catch (Exception ex) when (ex is NotSupportedException or FormatException or IOException or UnauthorizedAccessException)
+            {
+                thumbnail = null;
+            }
+        }
+
+        row.Header = thumbnail == null ? null : new System.Windows.Controls.Image { Source = thumbnail, Width = ThumbnailWidth };
+        row.Visibility = separator.Visibility = thumbnail == null ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    private void Copy_Click(object sender, RoutedEventArgs e)
+    {
+        var paths = new System.Collections.Specialized.StringCollection();
+        paths.AddRange(GetEffectiveSelection().Select(i => i.FullPath).ToArray());
+        if (paths.Count > 0)
+        {
+            FileDropClipboard.SetFileDropList(paths);
+        }
+    }
+
+    private void SchedulePendingRename(FileSystemItem item)
+    {
+        CancelPendingRename();
+        _pendingRenameTimer = new() { Interval = TimeSpan.FromMilliseconds(WinForms.SystemInformation.DoubleClickTime) };
+        _pendingRenameTimer.Tick += (_, _) =>
+        {
+            CancelPendingRename();
+            if (ReferenceEquals(ExplorerTree.SelectedItem, item) && !item.IsEditing)
+            {
+                item.IsEditing = true;
+            }
+        };
+        _pendingRenameTimer.Start();
+    }
+
+    private void CancelPendingRename()
+    {
+        _pendingRenameTimer?.Stop();
+        _pendingRenameTimer = null;
+    }
+
+    /// <summary>Fills the rename box as it opens, focuses it and selects the name before the extension.</summary>
+    private void RenameBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (sender is not TextBox { IsVisible: true, DataContext: FileSystemItem item } box)
+        {
+            return;
+        }
+
+        box.Text = item.Name;
+        box.Focus();
+        box.Select(0, Path.GetFileNameWithoutExtension(item.Name).Length);
+    }
+
+    private void RenameBox_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (sender is not TextBox { DataContext: FileSystemItem item } box)
+        {
+            return;
+        }
+
+        if (e.Key == Key.Escape)
+        {
+            item.IsEditing = false;
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Enter)
+        {
+            CommitRename(item, box.Text);
+            e.Handled = true;
+        }
+    }
+
+    private void RenameBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        if (sender is TextBox { DataContext: FileSystemItem item } box)
+        {
+            CommitRename(item, box.Text);
+        }
+    }
+
+    private void CommitRename(FileSystemItem item, string newName)
+    {
+        if (!item.IsEditing)
+        {
+            return;
+        }
+
+        item.IsEditing = false;
+        if (string.IsNullOrWhiteSpace(newName) || newName == item.Name || item.Parent is not { } folder)
+        {
+            return;
+        }
+
+        if (!FileOperationService.TryRename(item.FullPath, newName, out var error))
+        {
+            System.Windows.MessageBox.Show(this, error, Strings.RenameFailedTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        RefreshFolderPreservingState(folder, Path.Combine(folder.FullPath, newName));
+    }
+
+    private void ToggleBookmark(FileSystemItem item)
+    {
+        item.IsBookmarked = !item.IsBookmarked;
+        SaveSettings();
+        BookmarksList.Items.Refresh();
+        SyncBookmarkPanelToSelection();
+    }
+
+    private void SyncBookmarkPanelToSelection()
+    {
+        BookmarksList.SelectedItem = _selectedItem == null
+            ? null
+            : _settings.Bookmarks.FirstOrDefault(path => FileSystemItem.SamePath(path, _selectedItem.FullPath));
+    }
+
+    private void OpenFolderSortMenu(FileSystemItem folder, UIElement anchor)
+    {
+        var menu = new ContextMenu { PlacementTarget = anchor, Placement = PlacementMode.Bottom };
+        foreach (var (order, header) in new[] { (FolderSortOrder.Name, Strings.SortByName), (FolderSortOrder.DateModified, Strings.SortByDateModified) })
+        {
+            var option = new MenuItem { Header = header, IsChecked = folder.SortOrder == order };
+            option.Click += (_, _) =>
+            {
+                folder.SortOrder = order;
+                SaveSettings();
+                RefreshFolderPreservingState(folder);
+            };
+            menu.Items.Add(option);
+        }
+        menu.IsOpen = true;
+    }
+
+    /// <summary>Takes the tree to path: expands the folders on the way, selects its row and brings it into view.</summary>
+    private void NavigateTo(string path)
+    {
+        if (_selectedItem != null && FileSystemItem.SamePath(_selectedItem.FullPath, path)
+            || _roots.Select(root => root.ExpandTo(path, _foldersExpandedByNavigation)).FirstOrDefault(item => item != null) is not { } target)
+        {
+            return;
+        }
+
+        target.IsSelected = true;
+        ExplorerTree.UpdateLayout();
+        var chain = new Stack<FileSystemItem>();
+        for (var item = target; item != null; item = item.Parent)
+        {
+            chain.Push(item);
+        }
+        ItemsControl? row = ExplorerTree;
+        foreach (var item in chain)
+        {
+            row = row?.ItemContainerGenerator.ContainerFromItem(item) as ItemsControl;
+        }
+        row?.BringIntoView();
+    }
+
+    /// <summary>Collapses the folders that navigation expanded and that are neither newSelection nor one of its ancestors.</summary>
+    private void ReHideFoldersLeftBehind(FileSystemItem? newSelection)
+    {
+        var kept = new HashSet<FileSystemItem>();
+        for (var item = newSelection; item != null; item = item.Parent)
+        {
+            kept.Add(item);
+        }
+
+        foreach (var folder in _foldersExpandedByNavigation.Where(f => !kept.Contains(f)).ToList())
+        {
+            folder.IsExpanded = false;
+            _foldersExpandedByNavigation.Remove(folder);
+        }
+    }
+
+    private void FavoritesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (FavoritesList.SelectedItem is not Favorite favorite)
+        {
+            return;
+        }
+
+        _isNavigatingFromFavorite = true;
+        try
+        {
+            NavigateTo(favorite.Path);
+        }
+        finally
+        {
+            _isNavigatingFromFavorite = false;
+        }
+    }
+
+    private void PathList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (sender is ListBox { SelectedItem: string path })
+        {
+            NavigateTo(path);
+        }
+    }
+
+    private void SearchBox_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter)
+        {
+            return;
+        }
+
+        var folder = _selectedItem?.IsDirectory == true ? _selectedItem : _selectedItem?.Parent;
+        SearchResultsList.ItemsSource = folder == null || SearchBox.Text.Length == 0
+            ? null
+            : FileSearchService.Search(folder.FullPath, SearchBox.Text, SearchResultLimit);
+    }
+
+    private void SearchResultRow_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is ListBoxItem row)
+        {
+            PrepareSearchRowContextMenu(row);
+        }
+    }
+
+    private void PrepareSearchRowContextMenu(ListBoxItem row)
+    {
+        row.IsSelected = true;
+        row.Focus();
+        if (row.ContextMenu is { Items: { Count: >= 2 } items }
+            && items[0] is MenuItem thumbnailRow
+            && items[1] is Separator noImageSeparator)
+        {
+            UpdateThumbnailRow(thumbnailRow, noImageSeparator, row.DataContext as string);
         }
     }
 }

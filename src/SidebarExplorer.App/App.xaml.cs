@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SidebarExplorer.App;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,2 @@
+// The namespace for P/Invoke declarations; the window needs none yet.
+namespace SidebarExplorer.App.Native;
