@@ -665,10 +665,6 @@ public partial class MainWindow : Window
 
     private void AddToMultiSelection(FileSystemItem item)
     {
-        if (item.IsMultiSelected)
-        {
-            return;
-        }
         item.IsMultiSelected = true;
         _multiSelection.Add(item);
     }
