@@ -37,6 +37,9 @@ public sealed class FileOperationServiceTests : TempFolderTest
         Assert.Null(error);
         Assert.Equal("new", File.ReadAllText(Combine("dest/a.txt")));
         Assert.Equal(["new.txt"], Directory.GetFiles(Combine("dest/dir")).Select(Path.GetFileName));
+
+        Assert.False(FileOperationService.TryImportDroppedPaths([Combine("dest/dir")], Combine("dest"), _ => true, out error));
+        Assert.True(File.Exists(Combine("dest/dir/new.txt")));
     }
 
     [Fact]

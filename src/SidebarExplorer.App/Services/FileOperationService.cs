@@ -1,10 +1,12 @@
+using SidebarExplorer.App.Models;
+
 namespace SidebarExplorer.App.Services;
 
 public static class FileOperationService
 {
     /// <summary>Copies each dropped file or folder into destinationFolder, asking confirmOverwrite(name) where
-    /// that name exists there already. Returns false when every item was skipped; error lists the items that
-    /// failed, one line each, or is null.</summary>
+    /// that name exists there already and skipping an item that is already there. Returns false when every item
+    /// was skipped; error lists the items that failed, one line each, or is null.</summary>
     public static bool TryImportDroppedPaths(IEnumerable<string> paths, string destinationFolder, Func<string, bool> confirmOverwrite, out string? error)
     {
         var imported = false;
@@ -14,7 +16,7 @@ public static class FileOperationService
             var name = Path.GetFileName(source.TrimEnd(Path.DirectorySeparatorChar));
             var target = Path.Combine(destinationFolder, name);
             var exists = File.Exists(target) || Directory.Exists(target);
-            if (exists && !confirmOverwrite(name))
+            if (FileSystemItem.SamePath(source, target) || exists && !confirmOverwrite(name))
             {
                 continue;
             }
