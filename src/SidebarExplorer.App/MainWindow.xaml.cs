@@ -503,12 +503,12 @@ public partial class MainWindow : Window
                 && contextMenu.Items[0] is MenuItem thumbnailRow
                 && contextMenu.Items[1] is Separator noImageSeparator)
             {
-                var washItem = _multiSelection.Count <= 1
-                    ? treeViewItem.DataContext as FileSystemItem is { IsPlaceholder: false, IsShowMore: false, IsDirectory: false } f
+                var thumbnailPath = _multiSelection.Count <= 1
+                    ? treeViewItem.DataContext is FileSystemItem { IsPlaceholder: false, IsShowMore: false, IsDirectory: false } f
                         ? f.FullPath
                         : null
                     : null;
-                UpdateThumbnailRow(thumbnailRow, noImageSeparator, washItem);
+                UpdateThumbnailRow(thumbnailRow, noImageSeparator, thumbnailPath);
             }
         }
     }
