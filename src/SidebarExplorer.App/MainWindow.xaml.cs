@@ -298,8 +298,8 @@ public partial class MainWindow : Window
 
         // A single click on a folder row's content (icon or name, not the area left of it)
         // selects the folder and toggles its expansion.
-        var row = RowContentLeftEdge(treeViewItem);
-        var clickedOnExpander = row is { } contentLeft && e.GetPosition(treeViewItem).X < contentLeft;
+        var contentLeftEdge = RowContentLeftEdge(treeViewItem);
+        var clickedOnExpander = contentLeftEdge is { } contentLeft && e.GetPosition(treeViewItem).X < contentLeft;
         if (!isExpanderClick
             && !clickedOnExpander
             && e.ClickCount == 1
