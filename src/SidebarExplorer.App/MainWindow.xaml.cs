@@ -63,10 +63,9 @@ public partial class MainWindow : Window
         var anchorIndex = orderedVisible.IndexOf(anchor);
         if (anchorIndex < 0)
         {
-            var sel = ExplorerTree.SelectedItem as FileSystemItem;
-            if (sel != null)
+            if (ExplorerTree.SelectedItem is FileSystemItem selected)
             {
-                anchorIndex = orderedVisible.IndexOf(sel);
+                anchorIndex = orderedVisible.IndexOf(selected);
             }
         }
 
