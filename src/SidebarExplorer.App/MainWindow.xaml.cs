@@ -496,7 +496,7 @@ public partial class MainWindow : Window
         {
             treeViewItem.ApplyTemplate();
             contextMenu.PlacementTarget = treeViewItem.Template.FindName("RowBorder", treeViewItem) as UIElement ?? treeViewItem;
-            contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
+            contextMenu.Placement = PlacementMode.MousePoint;
 
             if (contextMenu.Items is { Count: >= 2 }
                 && contextMenu.Items[0] is MenuItem thumbnailRow
