@@ -547,14 +547,14 @@ public partial class MainWindow : Window
         }
 
         // Open the row menu once the current input has been processed.
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             PrepareTreeRowContextMenu(row);
             if (row.ContextMenu is { } rowMenu)
             {
                 rowMenu.IsOpen = true;
             }
-        }));
+        });
     }
 
     // Same as above for the search results list: closes the placeholder menu and opens the
@@ -585,7 +585,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             PrepareSearchRowContextMenu(row);
             if (row.ContextMenu is { } rowMenu)
@@ -593,7 +593,7 @@ public partial class MainWindow : Window
                 rowMenu.PlacementTarget = row;
                 rowMenu.IsOpen = true;
             }
-        }));
+        });
     }
 
     private void ExplorerTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
